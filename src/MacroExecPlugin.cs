@@ -151,6 +151,7 @@ namespace MacroExecPlugin
                 " DelayMS=" + DelayMilliSec);
             if (DelayMilliSec < 1)
             {
+                StopTimer_DelayedExec();
                 ExecuteNow();
             }
             else
