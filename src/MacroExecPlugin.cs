@@ -96,7 +96,7 @@ namespace MacroExecPlugin
     public class FieldMonitor_MacroExec
     {
         private Loan LOAN = null;
-        private volatile System.Timers.Timer timer_delayed_exec = null;
+        private volatile System.Windows.Forms.Timer timer_delayed_exec = null;
         private string TriggerFieldId = "";
         private string TriggerFieldValue = "";
         private int DelayMilliSec = 0;
@@ -142,6 +142,7 @@ namespace MacroExecPlugin
             catch (Exception ex)
             {
                 Utils2.AddToLog("FieldChange Exception: " + ex.Message);
+                Utils2.MsgBox_ErrorOK("FieldChange Exception: " + ex.Message);
             }
         }
 
@@ -166,9 +167,9 @@ namespace MacroExecPlugin
             {
                 StopTimer_DelayedExec();
 
-                timer_delayed_exec = new System.Timers.Timer(DelayMilliSec);
-                timer_delayed_exec.Elapsed += new ElapsedEventHandler(OnTimer_DelayedExec);
-                timer_delayed_exec.AutoReset = false;
+                timer_delayed_exec = new System.Windows.Forms.Timer();
+                timer_delayed_exec.Interval = DelayMilliSec;
+                timer_delayed_exec.Tick += new EventHandler(OnTimer_DelayedExec);
                 timer_delayed_exec.Enabled = true;
             }
         }
@@ -193,7 +194,7 @@ namespace MacroExecPlugin
             }
         }
 
-        private void OnTimer_DelayedExec(object sender, ElapsedEventArgs e)
+        private void OnTimer_DelayedExec(object sender, EventArgs e)
         {
             lock (this)
             {

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Windows.Forms;
 using EllieMae.Encompass.Automation;
 using EllieMae.Encompass.BusinessObjects.Loans;
 using Xunit;
@@ -36,6 +37,13 @@ namespace MacroExecPlugin.Tests
 			loan.Fields[id].Value = value;
 		}
 
+		// Does the host's UI thread's work for a while: handles its messages, the plug-in's timer among them.
+		private static void Pump(int milliseconds)
+		{
+			for (DateTime end = DateTime.Now.AddMilliseconds(milliseconds); DateTime.Now < end; Thread.Sleep(10))
+				Application.DoEvents();
+		}
+
 		private int Runs(string text = "Macro.Exec")
 		{
 			return output.ToString().Split('\n').Count(line => line.StartsWith(text));
@@ -65,15 +73,16 @@ namespace MacroExecPlugin.Tests
 			Set("CX.MACRO.ACTION", "First");
 			Set("CX.MACRO.DELAYMS", "300");
 			Set("CX.MACRO.ACTION", "Second");
-			Assert.Equal(0, Runs());
 			Thread.Sleep(1000);
+			Assert.Equal(0, Runs()); // the macro waits for the UI thread that set the field
+			Pump(1000);
 			Assert.Equal(1, Runs());
 			Assert.Equal(1, Runs("Macro.ExecAction: Second"));
 
 			Set("CX.MACRO.DELAYMS", "300");
 			Set("CX.MACRO.ACTION", "Third");
 			Set("CX.MACRO.ACTION", "Now");
-			Thread.Sleep(1000);
+			Pump(1000);
 			Assert.Equal(2, Runs());
 			Assert.Equal(1, Runs("Macro.ExecAction: Now"));
 		}
@@ -85,7 +94,7 @@ namespace MacroExecPlugin.Tests
 			Set("CX.MACRO.ACTION", "Pending");
 			EncompassApplication.CloseLoan();
 			Set("CX.MACRO.ACTION", "Edit");
-			Thread.Sleep(1000);
+			Pump(1000);
 			Assert.Equal(0, Runs());
 
 			loan = EncompassApplication.OpenNewLoan();
