@@ -131,9 +131,9 @@ namespace MacroExecPlugin
 				TriggerFieldId = e.FieldID;
 				TriggerFieldValue = e.NewValue;
 				DelayMilliSec = LOAN.Fields["CX.MACRO.DELAYMS"].ToInt();
-				((Field)LOAN.Fields["CX.MACRO.ACTION"]).Value = "";
-				((Field)LOAN.Fields["CX.MACRO.SIGNATURE"]).Value = "";
-				((Field)LOAN.Fields["CX.MACRO.DELAYMS"]).Value = "";
+				LOAN.Fields["CX.MACRO.ACTION"].Value = "";
+				LOAN.Fields["CX.MACRO.SIGNATURE"].Value = "";
+				LOAN.Fields["CX.MACRO.DELAYMS"].Value = "";
 				HandleImmediateOrDelayedExec();
 			}
                     Utils2.AddToLog("FieldChange End");
