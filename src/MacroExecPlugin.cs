@@ -3,10 +3,8 @@ using EllieMae.Encompass.BusinessObjects.Loans;
 using EllieMae.Encompass.ComponentModel;
 using EllieMae.Encompass.Client;
 using System;
-using System.Linq.Expressions;
 using System.Reflection;
 using System.Windows.Forms;
-using System.Timers;
 
 namespace MacroExecPlugin
 {
